@@ -4123,7 +4123,7 @@ namespace BeaconPinesZH
             }
             catch { }
             // Hooks are removed before the tables clear, so no hook reads them half-emptied.
-            if (_harmony != null) _harmony.UnpatchSelf();
+            if (_harmony != null) _harmony.UnpatchAll(PluginGuid);
             _fontEngineSource = null;
             _fontEngineFamily = null;
             _fontEngineSourceId = 0;
