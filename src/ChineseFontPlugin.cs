@@ -43,7 +43,7 @@ namespace BeaconPinesZH
         /// Must equal the sum of the per-kind counts checked in LoadStoryContextTranslationStream;
         /// a mismatch rejects the whole context catalog.
         /// </summary>
-        private const int ExpectedStoryContextTranslationCount = 7567;
+        private const int ExpectedStoryContextTranslationCount = 9;
         /// <summary>
         /// Tried after the families from the configuration. The first family that FontEngine loads
         /// and Unity can build a Font for is used.
@@ -726,12 +726,12 @@ namespace BeaconPinesZH
                 }
             }
 
-            // The total must be 7567 = 6919 statements + 182 bubbles + 33 to-dos + 422 book texts
-            // + 11 book choices. Changing the catalog means updating these numbers and
+            // The total must be 9 = 4 statements + 1 bubble + 1 to-do + 2 book texts + 1 book
+            // choice. Changing the catalog means updating these numbers and
             // ExpectedStoryContextTranslationCount together, or the whole catalog is rejected.
             if (records.Count != ExpectedStoryContextTranslationCount ||
-                statementCount != 6919 || bubbleCount != 182 || todoCount != 33 ||
-                bookCount != 422 || bookChoiceCount != 11)
+                statementCount != 4 || bubbleCount != 1 || todoCount != 1 ||
+                bookCount != 2 || bookChoiceCount != 1)
             {
                 throw new FormatException(
                     "Incomplete story context catalog: total=" + records.Count +

@@ -1,7 +1,9 @@
 using System;
 using System.IO;
 using System.Reflection;
-using BeaconPinesZH;
+using System.Linq;
+using BeaconPinesZH.Example;
+using HidingSpot.Story;
 using UnityEngine;
 using Xunit;
 
@@ -20,6 +22,9 @@ namespace BeaconPinesZH.Tests
         private readonly string _directory = Directory.GetCurrentDirectory();
         protected readonly StringWriter Log = new StringWriter();
         protected ChineseFontPlugin Plugin;
+        protected GameScreens Screens;
+        protected StoryPlayer Player;
+        private static readonly string[] SampleStory = File.ReadAllLines(Path.Combine(AppContext.BaseDirectory, "opening.story"));
 
         public PluginHost()
         {
@@ -40,6 +45,21 @@ namespace BeaconPinesZH.Tests
             Plugin = new GameObject("BepInEx_Manager").AddComponent<ChineseFontPlugin>();
             StandInLoop.RunFrame(0.02f);
             return Plugin;
+        }
+
+        /// <summary>The game's screens, then the plugin, as the start joins them.</summary>
+        protected void StartGame()
+        {
+            Screens = new GameScreens();
+            Player = new StoryPlayer(Screens, "Stories/opening");
+            StartPlugin();
+        }
+
+        /// <summary>Plays the sample story's line that starts with the text, with its line number.</summary>
+        protected void PlaySample(string start)
+        {
+            var index = Array.FindIndex(SampleStory, line => line.StartsWith(start, StringComparison.Ordinal));
+            Player.Play(SampleStory[index], index + 1);
         }
 
         protected void RunSeconds(float seconds)
@@ -73,6 +93,7 @@ namespace BeaconPinesZH.Tests
         public virtual void Dispose()
         {
             StandInLoop.Reset();
+            TextEvaluator.Variables.Clear();
             Console.SetOut(_console);
             Directory.SetCurrentDirectory(_directory);
         }

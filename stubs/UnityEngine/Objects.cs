@@ -467,7 +467,7 @@ namespace UnityEngine
         {
             foreach (var gameObject in GameObject.Live.ToArray())
             {
-                if (gameObject.transform.parent == null)
+                if (GameObject.Live.Contains(gameObject) && gameObject.transform.parent == null)
                 {
                     Object.Destroy(gameObject);
                 }
