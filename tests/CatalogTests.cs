@@ -29,7 +29,7 @@ namespace BeaconPinesZH.Tests
             StartGame();
 
             Assert.Contains("Loaded translations: story=37, manual=17, evaluated=2, formatted=2, runtimeDisplay=15, contextual=4, storyContexts=9", Log.ToString());
-            Assert.Contains("loaded. Translations=54, BookFragments=4, DerivedBookFragments=1, BookChoiceVariants=54, FixedCharms=32, StoryContexts=9", Log.ToString());
+            Assert.Contains("loaded. Translations=54, BookFragments=5, DerivedBookFragments=1, BookChoiceVariants=54, FixedCharms=32, StoryContexts=9", Log.ToString());
             Assert.True(IsPatched(typeof(Card), "Initialize"));
             Assert.True(IsPatched(typeof(StatementNode), "Start"));
             Assert.True(IsPatched(typeof(DialogBox), "SetText"));
