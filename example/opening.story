@@ -20,6 +20,7 @@ say Luka: You're reading {holding_book} again?
 bubble Rolo: Psst, over here!
 todo: "Find the key<line>behind the old shed"
 say Luka: I never wrote this line down.
+say Gran: That's the burning-henhouse sort of thing.
 # The book: text, a choice with two picks, a render.
 book: Chapter One
 book: Impressive. You made it through<line>your first <font="special">turning point</font> without much trouble.

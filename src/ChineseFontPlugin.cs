@@ -43,7 +43,7 @@ namespace BeaconPinesZH
         /// Must equal the sum of the per-kind counts checked in LoadStoryContextTranslationStream;
         /// a mismatch rejects the whole context catalog.
         /// </summary>
-        private const int ExpectedStoryContextTranslationCount = 9;
+        private const int ExpectedStoryContextTranslationCount = 10;
         /// <summary>
         /// Tried after the families from the configuration. The first family that FontEngine loads
         /// and Unity can build a Font for is used.
@@ -726,11 +726,11 @@ namespace BeaconPinesZH
                 }
             }
 
-            // The total must be 9 = 4 statements + 1 bubble + 1 to-do + 2 book texts + 1 book
+            // The total must be 10 = 5 statements + 1 bubble + 1 to-do + 2 book texts + 1 book
             // choice. Changing the catalog means updating these numbers and
             // ExpectedStoryContextTranslationCount together, or the whole catalog is rejected.
             if (records.Count != ExpectedStoryContextTranslationCount ||
-                statementCount != 4 || bubbleCount != 1 || todoCount != 1 ||
+                statementCount != 5 || bubbleCount != 1 || todoCount != 1 ||
                 bookCount != 2 || bookChoiceCount != 1)
             {
                 throw new FormatException(
@@ -1583,8 +1583,9 @@ namespace BeaconPinesZH
         private static string ReflowKnownNarrowDialogue(string value)
         {
             // This story line has no wrappable continuation point in the fallback UI font.
-            // Produce one visible sentence while keeping the original evaluator data intact.
-            if (string.Equals(value, "这就是<line>火烧鸡舍<line>那种事。", StringComparison.Ordinal))
+            // Produce one visible sentence while keeping the original evaluator data intact. The
+            // tokens are already resolved here, so its breaks are compared in their <line> form.
+            if (string.Equals(value.Replace("\r\n", "<line>").Replace("\n", "<line>"), "这就是<line>火烧鸡舍<line>那种事。", StringComparison.Ordinal))
             {
                 return "这就是火烧鸡舍那种事。";
             }

@@ -28,8 +28,8 @@ namespace BeaconPinesZH.Tests
         {
             StartGame();
 
-            Assert.Contains("Loaded translations: story=37, manual=17, evaluated=2, formatted=2, runtimeDisplay=15, contextual=4, storyContexts=9", Log.ToString());
-            Assert.Contains("loaded. Translations=54, BookFragments=5, DerivedBookFragments=1, BookChoiceVariants=54, FixedCharms=32, StoryContexts=9", Log.ToString());
+            Assert.Contains("Loaded translations: story=37, manual=17, evaluated=2, formatted=2, runtimeDisplay=15, contextual=4, storyContexts=10", Log.ToString());
+            Assert.Contains("loaded. Translations=54, BookFragments=5, DerivedBookFragments=1, BookChoiceVariants=54, FixedCharms=32, StoryContexts=10", Log.ToString());
             Assert.True(IsPatched(typeof(Card), "Initialize"));
             Assert.True(IsPatched(typeof(StatementNode), "Start"));
             Assert.True(IsPatched(typeof(DialogBox), "SetText"));
@@ -78,8 +78,8 @@ namespace BeaconPinesZH.Tests
                 Assert.IsType<FormatException>(error.InnerException);
                 Assert.Empty(contexts);
             }
-            Assert.Equal(9, (int)Call(Plugin, "LoadStoryContextTranslationStream", Utf8(shipped)));
-            Assert.Equal(9, contexts.Count);
+            Assert.Equal(10, (int)Call(Plugin, "LoadStoryContextTranslationStream", Utf8(shipped)));
+            Assert.Equal(10, contexts.Count);
         }
 
         [Fact]
