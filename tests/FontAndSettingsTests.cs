@@ -94,13 +94,16 @@ namespace BeaconPinesZH.Tests
         }
 
         [Fact]
-        public void AnInvalidBookColourWarnsOnce()
+        public void AnInvalidBookColourWarnsOnceAndFallsBackToBlack()
         {
             WriteConfig("Noto Sans SC", "0.1", "purple");
-            StartPlugin();
+            StartGame();
+            var page = Screens.Book.GetComponent<TextAnimator>().textMesh;
+            page.text = "Chapter One";
             RunSeconds(1f);
 
             Assert.Equal(1, Count("Invalid [Book] TextColor 'purple'; using #000000."));
+            Assert.Equal(Color.black, page.color);
         }
 
         [Fact]

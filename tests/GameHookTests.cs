@@ -154,13 +154,18 @@ namespace BeaconPinesZH.Tests
         }
 
         [Fact]
-        public void FragmentsSpliceLongestFirstKeepingUnmatchedCharacters()
+        public void FragmentsAndChoiceVariantsSpliceLongestFirstKeepingUnmatchedCharacters()
         {
             StartGame();
             var animator = Screens.Book.GetComponent<TextAnimator>();
             animator.SetText("The end.\nOr is it? The end! The story begins. Nobody knows how it ends.");
 
             Assert.Equal("结束了。\n真的吗？ The end! 故事开始了。没有人知道结局。", animator.textMesh.text);
+            // Book-choice variants: the word in the ink font, and the alias's whole sentence.
+            animator.SetText("You feel <font=ink_font>hum</font>.");
+            Assert.Equal("你感到<font=ink_font>哼唱</font>。", animator.textMesh.text);
+            animator.AddText(" You feel tickles.", false);
+            Assert.Equal("你感到<font=ink_font>哼唱</font>。 你觉得浑身发痒。", animator.textMesh.text);
         }
 
         [Fact]
