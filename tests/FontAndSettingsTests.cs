@@ -12,8 +12,7 @@ namespace BeaconPinesZH.Tests
     {
         private void WriteConfig(string font, string scan, string color)
         {
-            Directory.CreateDirectory(Path.GetDirectoryName(ConfigPath));
-            File.WriteAllText(ConfigPath, "[Font]\nPreferredFamilies = " + font + "\nScanIntervalSeconds = " + scan + "\n\n[Book]\nTextColor = " + color + "\n");
+            WriteConfigFile("[Font]\nPreferredFamilies = " + font + "\nScanIntervalSeconds = " + scan + "\n\n[Book]\nTextColor = " + color + "\n");
         }
 
         private TextMeshProUGUI AddLabel(string text)

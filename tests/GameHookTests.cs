@@ -1,5 +1,4 @@
 using System;
-using System.IO;
 using HarmonyLib;
 using HidingSpot.Story;
 using UnityEngine;
@@ -171,8 +170,7 @@ namespace BeaconPinesZH.Tests
         [Fact]
         public void RenderingThePageTranslatesItInTheConfiguredColour()
         {
-            Directory.CreateDirectory(Path.GetDirectoryName(ConfigPath));
-            File.WriteAllText(ConfigPath, "[Book]\nTextColor = #336699\n");
+            WriteConfigFile("[Book]\nTextColor = #336699\n");
             StartGame();
             var page = Screens.Book.GetComponent<TextAnimator>().textMesh;
             page.text = "Chapter One";

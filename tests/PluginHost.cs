@@ -40,6 +40,12 @@ namespace BeaconPinesZH.Tests
             get { return Path.Combine(Directory.GetCurrentDirectory(), "BepInEx", "config", ChineseFontPlugin.PluginGuid + ".cfg"); }
         }
 
+        protected void WriteConfigFile(string contents)
+        {
+            Directory.CreateDirectory(Path.GetDirectoryName(ConfigPath));
+            File.WriteAllText(ConfigPath, contents);
+        }
+
         protected ChineseFontPlugin StartPlugin()
         {
             Plugin = new GameObject("BepInEx_Manager").AddComponent<ChineseFontPlugin>();

@@ -1,5 +1,4 @@
 using System.Collections.Generic;
-using System.IO;
 using System.Linq;
 using HarmonyLib;
 using TMPro;
@@ -32,12 +31,6 @@ namespace BeaconPinesZH.Tests
         private static string Prepare(string value)
         {
             return (string)Call(typeof(ChineseFontPlugin), "PrepareTranslatedDisplayText", value);
-        }
-
-        private void WriteScanInterval(string seconds)
-        {
-            Directory.CreateDirectory(Path.GetDirectoryName(ConfigPath));
-            File.WriteAllText(ConfigPath, "[Font]\nScanIntervalSeconds = " + seconds + "\n");
         }
 
         [Fact]
@@ -86,7 +79,7 @@ namespace BeaconPinesZH.Tests
         [Fact]
         public void TheScanWaitsTheClampedIntervalAndIgnoresACanvasCallbackDuringAScan()
         {
-            WriteScanInterval("0.01");
+            WriteConfigFile("[Font]\nScanIntervalSeconds = 0.01\n");
             StartGame();
             var label = Screens.AddLabel("New Game");
             StandInLoop.RunFrame(0.05f);
@@ -106,7 +99,7 @@ namespace BeaconPinesZH.Tests
         [Fact]
         public void ALongIntervalIsClampedToFiveSeconds()
         {
-            WriteScanInterval("9");
+            WriteConfigFile("[Font]\nScanIntervalSeconds = 9\n");
             StartGame();
             var label = Screens.AddLabel("New Game");
             RunSeconds(4.9f);

@@ -417,6 +417,7 @@ namespace UnityEngine
     public static class StandInLoop
     {
         internal static readonly List<Coroutine> Coroutines = new List<Coroutine>();
+        private static readonly MethodInfo SendWillRenderCanvases = typeof(Canvas).GetMethod("SendWillRenderCanvases", BindingFlags.Static | BindingFlags.NonPublic);
         internal static int FrameCount;
 
         /// <summary>
@@ -446,7 +447,7 @@ namespace UnityEngine
                     coroutine.Step();
                 }
             }
-            typeof(Canvas).GetMethod("SendWillRenderCanvases", BindingFlags.Static | BindingFlags.NonPublic).Invoke(null, null);
+            SendWillRenderCanvases.Invoke(null, null);
         }
 
         /// <summary>Runs frames of the given length until the given time has passed.</summary>

@@ -243,12 +243,11 @@ namespace TMPro
                     baseline -= LineHeight;
                     continue;
                 }
-                var advance = fontSize * 0.5f;
-                if (TryFindCharacter(character, out found))
+                var advance = Advance(character, out found);
+                if (found != null)
                 {
                     var scale = fontSize / found.fontAsset.faceInfo.pointSize;
                     var metrics = found.glyph.metrics;
-                    advance = metrics.horizontalAdvance * scale;
                     info.bottomLeft = new Vector3(x + metrics.horizontalBearingX * scale, baseline + (metrics.horizontalBearingY - metrics.height) * scale, 0f);
                     info.topRight = new Vector3(info.bottomLeft.x + metrics.width * scale, baseline + metrics.horizontalBearingY * scale, 0f);
                     info.isVisible = metrics.width > 0f && metrics.height > 0f;
@@ -297,9 +296,7 @@ namespace TMPro
                     lineWidth = 0f;
                     continue;
                 }
-                var advance = TryFindCharacter(character, out found)
-                    ? found.glyph.metrics.horizontalAdvance * fontSize / found.fontAsset.faceInfo.pointSize
-                    : fontSize * 0.5f;
+                var advance = Advance(character, out found);
                 if (width > 0f && lineWidth > 0f && lineWidth + advance > width)
                 {
                     lines++;
@@ -331,6 +328,14 @@ namespace TMPro
                     yield return character;
                 }
             }
+        }
+
+        /// <summary>The character's advance at fontSize; half an em where no font asset has it.</summary>
+        private float Advance(char character, out TMP_Character found)
+        {
+            return TryFindCharacter(character, out found)
+                ? found.glyph.metrics.horizontalAdvance * fontSize / found.fontAsset.faceInfo.pointSize
+                : fontSize * 0.5f;
         }
 
         /// <summary>The text's font, its fallbacks, then the global fallbacks.</summary>
