@@ -2456,7 +2456,8 @@ namespace BeaconPinesZH
                 text.text = translatedText;
                 translationSource = translatedText;
             }
-            if (ContainsChineseText(translationSource))
+            // Before the font is ready, only the text changes; a later scan applies the font.
+            if (ContainsChineseText(translationSource) && plugin._fontReady && plugin._tmpFont != null)
             {
                 plugin.ApplyTmpFont(text);
                 plugin._patchedTextObjects.Add(text.GetInstanceID());
@@ -2486,7 +2487,7 @@ namespace BeaconPinesZH
                     return;
                 }
                 title.text = translated;
-                if (ContainsChineseText(translated) && _instance != null)
+                if (ContainsChineseText(translated) && _instance != null && _instance._fontReady && _instance._tmpFont != null)
                 {
                     _instance.ApplyTmpFont(title);
                     _instance._patchedTextObjects.Add(title.GetInstanceID());

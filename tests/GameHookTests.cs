@@ -2,6 +2,7 @@ using System;
 using HarmonyLib;
 using HidingSpot.Story;
 using UnityEngine;
+using UnityEngine.TextCore.LowLevel;
 using Xunit;
 
 namespace BeaconPinesZH.Tests
@@ -171,13 +172,25 @@ namespace BeaconPinesZH.Tests
         public void RenderingThePageTranslatesItInTheConfiguredColour()
         {
             WriteConfigFile("[Book]\nTextColor = #336699\n");
+            FontEngine.InstalledFamilies.Clear();
             StartGame();
             var page = Screens.Book.GetComponent<TextAnimator>().textMesh;
+            var blue = new Color(51 / 255f, 102 / 255f, 153 / 255f, 1f);
             page.text = "Chapter One";
 
+            // Before the Chinese font loads, the page is translated and coloured in its own font.
             Screens.Book.RenderPage(0);
             Assert.Equal("第一章", page.text);
-            Assert.Equal(new Color(51 / 255f, 102 / 255f, 153 / 255f, 1f), page.color);
+            Assert.Equal(blue, page.color);
+            Assert.Same(Screens.EnglishFont, page.font);
+
+            FontEngine.InstalledFamilies.Add("Noto Sans SC");
+            RunSeconds(1.1f);
+            page.font = Screens.EnglishFont;
+            page.text = "Chapter One";
+            Screens.Book.RenderPage(0);
+            Assert.Equal("第一章", page.text);
+            Assert.Equal(blue, page.color);
             Assert.Equal("BeaconPinesZH TMP Noto Sans SC", page.font.name);
         }
 
@@ -195,9 +208,19 @@ namespace BeaconPinesZH.Tests
         [Fact]
         public void TheTurningPointTitleIsTranslated()
         {
+            FontEngine.InstalledFamilies.Clear();
             StartGame();
+            var title = Screens.StoryTree.turningPointTitle;
             PlaySample("title:");
-            Assert.Equal("岔路口", Screens.StoryTree.turningPointTitle.text);
+            Assert.Equal("岔路口", title.text);
+            // Before the Chinese font loads, only the text changes.
+            Assert.Same(Screens.EnglishFont, title.font);
+
+            FontEngine.InstalledFamilies.Add("Noto Sans SC");
+            RunSeconds(1.1f);
+            PlaySample("title:");
+            Assert.Equal("岔路口", title.text);
+            Assert.Equal("BeaconPinesZH TMP Noto Sans SC", title.font.name);
         }
     }
 }
