@@ -3001,6 +3001,11 @@ namespace BeaconPinesZH
             }
             else
             {
+                // The failed attempt's font and font asset are released; the next makes new ones.
+                if (_tmpFont != null) Destroy(_tmpFont);
+                if (_systemFont != null) Destroy(_systemFont);
+                _tmpFont = null;
+                _systemFont = null;
                 _nextFontInitializationAt = now + Mathf.Min(5f, _fontInitializationAttempts);
             }
         }
@@ -3161,9 +3166,9 @@ namespace BeaconPinesZH
                 }
 
                 var sourceGlyph = sourceCharacter.glyph;
-                // The new glyph takes one index above the highest existing index, and at least 1,
-                // so it cannot collide with a glyph already in the table.
-                uint nextGlyphIndex = 1;
+                // The new glyph takes one index above the highest existing index, and at least
+                // 0x10000: font glyph indices are 16-bit, so no glyph added later can share it.
+                uint nextGlyphIndex = 0x10000;
                 foreach (var existingGlyph in _tmpFont.glyphTable)
                 {
                     if (existingGlyph.index >= nextGlyphIndex)
