@@ -234,9 +234,9 @@ namespace BeaconPinesZH
         private static int _fontEngineHookCalls;
         private static FontEngineError _fontEngineLastError;
         private static string _fontEngineLastSource = string.Empty;
-        private BepInEx.Configuration.ConfigEntry<string> _preferredFontFamilies;
-        private BepInEx.Configuration.ConfigEntry<float> _scanInterval;
-        private BepInEx.Configuration.ConfigEntry<string> _bookTextColor;
+        private ConfigEntry<string> _preferredFontFamilies;
+        private ConfigEntry<float> _scanInterval;
+        private ConfigEntry<string> _bookTextColor;
         private Font _systemFont;
         private TMP_FontAsset _tmpFont;
         private Harmony _harmony;
@@ -686,7 +686,7 @@ namespace BeaconPinesZH
                     {
                         // JsonUtility leaves fields absent from the line at their defaults, and
                         // the check below rejects them.
-                        record = UnityEngine.JsonUtility.FromJson<StoryContextTranslationRecord>(line);
+                        record = JsonUtility.FromJson<StoryContextTranslationRecord>(line);
                     }
                     catch (Exception error)
                     {
@@ -1991,7 +1991,7 @@ namespace BeaconPinesZH
                 // TranslateActiveStoryDisplayText later replaces BookStartText with the rendered
                 // Chinese prefix, while BookStartTextSource keeps the English that is used to
                 // recognise displayed text beginning with it.
-                var context = new StoryDisplayContext
+                return new StoryDisplayContext
                 {
                     Story = storyName ?? string.Empty,
                     LineNumber = lineNumber,
@@ -2005,7 +2005,6 @@ namespace BeaconPinesZH
                         ? string.Empty
                         : binding.BookStartTextField.GetValue(node) as string ?? string.Empty
                 };
-                return context;
             }
             catch (Exception error)
             {
@@ -2848,7 +2847,7 @@ namespace BeaconPinesZH
             while (innerStart < current.Length && char.IsWhiteSpace(current[innerStart])) innerStart++;
             var innerEnd = current.Length;
             while (innerEnd > innerStart && char.IsWhiteSpace(current[innerEnd - 1])) innerEnd--;
-            if ((innerStart > 0 || innerEnd < current.Length))
+            if (innerStart > 0 || innerEnd < current.Length)
             {
                 var core = current.Substring(innerStart, innerEnd - innerStart);
                 string coreTranslated;
@@ -4117,7 +4116,7 @@ namespace BeaconPinesZH
 
         private void OnDestroy()
         {
-            Logger.LogInfo("Plugin OnDestroy invoked (scene=" + (base.gameObject == null ? "<destroyed>" : base.gameObject.scene.name) + ", start=" + _lifecycleStartObserved + ", update=" + _lifecycleUpdateObserved + ", canvasCallbacks=" + _canvasRuntimeCallbackCount + ", runtimeTick=" + _runtimeTickObserved + ").");
+            Logger.LogInfo("Plugin OnDestroy invoked (scene=" + (gameObject == null ? "<destroyed>" : gameObject.scene.name) + ", start=" + _lifecycleStartObserved + ", update=" + _lifecycleUpdateObserved + ", canvasCallbacks=" + _canvasRuntimeCallbackCount + ", runtimeTick=" + _runtimeTickObserved + ").");
             if (_runtimeScanCoroutine != null)
             {
                 try { StopCoroutine(_runtimeScanCoroutine); } catch { }
