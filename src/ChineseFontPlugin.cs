@@ -479,23 +479,23 @@ namespace BeaconPinesZH
                     {
                         // Replace substitutes every occurrence of the variable in the line.
                         var sourceVariant = translation.Key.Replace(variableChoices.Key, choice);
-                        string translatedTitle;
+                        string variantTranslation;
                         // Only expansions that have their own catalog entry produce mappings.
-                        if (!Translations.TryGetValue(sourceVariant, out translatedTitle))
+                        if (!Translations.TryGetValue(sourceVariant, out variantTranslation))
                         {
                             continue;
                         }
                         // The Chinese template filled with the English value, which is what story
                         // evaluation of the template yields.
                         var translatedVariant = translation.Value.Replace(variableChoices.Key, choice);
-                        AddContextualTextTranslation(sourceVariant, translatedTitle);
+                        AddContextualTextTranslation(sourceVariant, variantTranslation);
                         AddContextualTextTranslation(
                             NormalizeBookEvaluatorTokens(sourceVariant),
-                            NormalizeTranslatedBookEvaluatorTokens(translatedTitle));
-                        AddContextualTextTranslation(translatedVariant, translatedTitle);
+                            NormalizeTranslatedBookEvaluatorTokens(variantTranslation));
+                        AddContextualTextTranslation(translatedVariant, variantTranslation);
                         AddContextualTextTranslation(
                             NormalizeTranslatedBookEvaluatorTokens(translatedVariant),
-                            NormalizeTranslatedBookEvaluatorTokens(translatedTitle));
+                            NormalizeTranslatedBookEvaluatorTokens(variantTranslation));
                     }
                 }
             }
@@ -917,26 +917,26 @@ namespace BeaconPinesZH
                 return false;
             }
 
-            var dynamicChoice = template.IndexOf("___", StringComparison.Ordinal);
+            var placeholderStart = template.IndexOf("___", StringComparison.Ordinal);
             var placeholderLength = 3;
             var formatStart = template.IndexOf('{');
             // A '{' counts only when it comes before any ___.
-            if (formatStart >= 0 && (dynamicChoice < 0 || formatStart < dynamicChoice))
+            if (formatStart >= 0 && (placeholderStart < 0 || formatStart < placeholderStart))
             {
                 var formatEnd = template.IndexOf('}', formatStart + 1);
                 if (formatEnd < 0)
                 {
                     return false;
                 }
-                dynamicChoice = formatStart;
+                placeholderStart = formatStart;
                 placeholderLength = formatEnd - formatStart + 1;
             }
 
-            if (dynamicChoice < 0)
+            if (placeholderStart < 0)
             {
                 return false;
             }
-            placeholder = template.Substring(dynamicChoice, placeholderLength);
+            placeholder = template.Substring(placeholderStart, placeholderLength);
             return true;
         }
 
@@ -1092,12 +1092,12 @@ namespace BeaconPinesZH
             // Fragments are visited longest first, and the first derived value for a key wins. The
             // cost is fragments × story entries.
             DerivedBookFragmentTranslations.Clear();
-            var book = new List<KeyValuePair<string, string>>(BookFragmentTranslations);
-            book.Sort(CompareBookFragmentCandidates);
+            var fragments = new List<KeyValuePair<string, string>>(BookFragmentTranslations);
+            fragments.Sort(CompareBookFragmentCandidates);
             var stories = new List<KeyValuePair<string, string>>(Translations);
             stories.Sort((left, right) => StringComparer.Ordinal.Compare(left.Key, right.Key));
 
-            foreach (var fragment in book)
+            foreach (var fragment in fragments)
             {
                 foreach (var story in stories)
                 {
@@ -1182,8 +1182,8 @@ namespace BeaconPinesZH
             string translatedChoiceName,
             string contextualTranslation)
         {
-            var sourceFont = "<font=ink_font>" + sourceChoiceName + SpecialFontCloseTag;
-            var translatedFont = "<font=ink_font>" + translatedChoiceName + SpecialFontCloseTag;
+            var styledSourceChoiceName = "<font=ink_font>" + sourceChoiceName + SpecialFontCloseTag;
+            var styledTranslatedChoiceName = "<font=ink_font>" + translatedChoiceName + SpecialFontCloseTag;
 
             // Prefer a whole-sentence story translation for the chosen word where one exists;
             // otherwise insert the translated word, plain or in the ink font.
@@ -1192,13 +1192,13 @@ namespace BeaconPinesZH
             // leave it unchanged.
             var styledTranslatedTemplate =
                 contextualTranslation ??
-                translatedTemplate.Replace("___", "<font=ink_font>" + translatedChoiceName + SpecialFontCloseTag);
+                translatedTemplate.Replace("___", styledTranslatedChoiceName);
 
             // Four variants: plain and ink-font word, each with the template raw and with tokens
             // resolved. For example, "You feel ___." with "weep" yields "You feel weep." and "You
             // feel <font=ink_font>weep</font>.".
             AddBookChoiceVariant(sourceTemplate, translatedTemplateValue, sourceChoiceName, translatedChoiceName);
-            AddBookChoiceVariant(sourceTemplate, styledTranslatedTemplate, sourceFont, translatedFont);
+            AddBookChoiceVariant(sourceTemplate, styledTranslatedTemplate, styledSourceChoiceName, styledTranslatedChoiceName);
             AddBookChoiceVariant(
                 NormalizeBookEvaluatorTokens(sourceTemplate),
                 NormalizeTranslatedBookEvaluatorTokens(translatedTemplateValue),
@@ -1207,8 +1207,8 @@ namespace BeaconPinesZH
             AddBookChoiceVariant(
                 NormalizeBookEvaluatorTokens(sourceTemplate),
                 NormalizeTranslatedBookEvaluatorTokens(styledTranslatedTemplate),
-                sourceFont,
-                translatedFont);
+                styledSourceChoiceName,
+                styledTranslatedChoiceName);
         }
 
         private static string GetContextualBookChoiceTranslation(string sourceTemplate, string sourceChoiceName)
