@@ -1638,7 +1638,7 @@ namespace BeaconPinesZH
                 {
                     if (output == null)
                     {
-                        output = new StringBuilder(value.Length + TmpGlyphBatchSize);
+                        output = new StringBuilder(value.Length + 64);
                     }
                     output.Append(value, copied, openStart - copied);
                     output.Append(ChineseSpecialColorOpenTag);
@@ -3196,13 +3196,13 @@ namespace BeaconPinesZH
                     sourceGlyph.glyphRect,
                     sourceGlyph.scale,
                     sourceGlyph.atlasIndex);
-                var emphasisCharacter = new TMP_Character(0x0323U, _tmpFont, glyph);
+                var emphasisCharacter = new TMP_Character(ChineseEmphasisMark, _tmpFont, glyph);
                 _tmpFont.glyphTable.Add(glyph);
                 _tmpFont.characterTable.Add(emphasisCharacter);
                 // The lookup tables are rebuilt from glyphTable and characterTable here, so
                 // HasCharacter sees the new U+0323 entry only after this call.
                 _tmpFont.ReadFontAssetDefinition();
-                var created = _tmpFont.HasCharacter(0x0323);
+                var created = _tmpFont.HasCharacter(ChineseEmphasisMark);
                 if (created)
                 {
                     Logger.LogInfo("Created zero-width Chinese emphasis-mark glyph.");
