@@ -1452,7 +1452,6 @@ namespace BeaconPinesZH
             if (string.IsNullOrEmpty(value) ||
                 value.IndexOf("<i>", StringComparison.Ordinal) < 0)
             {
-                // Spans without Chinese keep their <i> tags.
                 return value;
             }
             // Any nesting, stray </i> or unclosed <i> leaves the whole text unchanged.
@@ -1482,6 +1481,7 @@ namespace BeaconPinesZH
                 var mark = new StringBuilder(content.Length + 16);
                 if (!AppendChineseEmphasisMarks(content, mark))
                 {
+                    // Spans without Chinese keep their <i> tags.
                     search = closeStart + "</i>".Length;
                     continue;
                 }
@@ -1621,10 +1621,10 @@ namespace BeaconPinesZH
         {
             // Replace special-font spans that hold Chinese text with a purple bold span.
             var search = 0;
-            // A special-font span without Chinese keeps its tag; an unclosed open tag ends the
-            // scan.
             var copied = 0;
             StringBuilder output = null;
+            // A special-font span without Chinese keeps its tag; an unclosed open tag ends the
+            // scan.
             while (search < value.Length)
             {
                 var openStart = value.IndexOf(SpecialFontOpenTag, search, StringComparison.Ordinal);
@@ -2670,6 +2670,7 @@ namespace BeaconPinesZH
                 return false;
             }
 
+            // Exact match first, then a match on the text with outer whitespace trimmed.
             string exact;
             if (SavedTodoTranslations.TryGetValue(current, out exact))
             {
@@ -2680,7 +2681,6 @@ namespace BeaconPinesZH
             // Match without the surrounding whitespace and keep that whitespace in the result.
             var start = 0;
             while (start < current.Length && char.IsWhiteSpace(current[start])) start++;
-            // Exact match first, then a match on the text with outer whitespace trimmed.
             var end = current.Length;
             while (end > start && char.IsWhiteSpace(current[end - 1])) end--;
             if (start != 0 || end != current.Length)
@@ -3015,8 +3015,6 @@ namespace BeaconPinesZH
         /// </summary>
         private void RunDeferredBookChoiceCallbacks()
         {
-            // A callback may start another highlight and enqueue more work, so run only the
-            // callbacks queued before this tick.
             var count = DeferredBookChoiceCallbacks.Count;
             // Only the callbacks queued before this tick run. A callback that starts another
             // highlight queues work for the next tick instead of looping here.
@@ -3562,8 +3560,6 @@ namespace BeaconPinesZH
             }
             text.havePropertiesChanged = true;
 
-            // Dynamic atlas expansion can change glyph UVs without TMP noticing, so force a
-            // mesh update for each text whenever new glyphs have been loaded since its last one.
             var textId = text.GetInstanceID();
             // Dynamic atlas growth can move glyph UVs without TMP noticing. Each text records the
             // glyph revision it was last rebuilt at and is force-rebuilt when EnsureTmpGlyphs has
@@ -4023,8 +4019,8 @@ namespace BeaconPinesZH
             AddCatalogGlyphs(DerivedBookFragmentTranslations.Values, glyphs);
             // UI, charm labels, and first-room text are not all story dictionary values.
             AddCatalogGlyphs("中文简体测试加载游戏继续退出设置音频画面或空格新的", glyphs);
-            // Sorted so the pre-warm adds glyphs in the same order every session.
             AddCatalogGlyphs(HomeAuthorCreditText, glyphs);
+            // Sorted so the pre-warm adds glyphs in the same order every session.
             var orderedGlyphs = new List<char>(glyphs);
             orderedGlyphs.Sort();
             return new string(orderedGlyphs.ToArray());
