@@ -7,7 +7,7 @@ using Xunit;
 
 namespace BeaconPinesZH.Tests
 {
-    /// <summary>Jobs 4 to 7: story lines, book pages, charm cards and turning points.</summary>
+    /// <summary>Story lines, book pages, charm cards and turning points.</summary>
     public class GameHookTests : PluginHost
     {
         private static bool _echoed;

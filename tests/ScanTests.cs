@@ -9,7 +9,7 @@ using Xunit;
 
 namespace BeaconPinesZH.Tests
 {
-    /// <summary>Jobs 3, 8, 9 and 10: what the runtime scan does as frames run.</summary>
+    /// <summary>What the runtime scan does as frames run.</summary>
     public class ScanTests : PluginHost
     {
         private const string ChineseFont = "BeaconPinesZH TMP Noto Sans SC";
